@@ -35,7 +35,7 @@ namespace SMail4Task
                 }
                 else
                 {
-                    string[] paths = Environment.GetEnvironmentVariable("Path").Split(Path.PathSeparator);
+                    string[] paths = Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator);
                     foreach (string p in paths)
                     {
                         string pf = Path.Combine(p, ToolName);
